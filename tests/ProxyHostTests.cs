@@ -28,7 +28,7 @@ public class ProxyHostTests : IDisposable
 	public void Dispose ()
 	{
 		stream.Close ();
-		host.WaitForExit ();
+		Assert.True (host.WaitForExit (10000));
 		Assert.Equal (0, host.ExitCode);
 	}
 
