@@ -36,7 +36,7 @@ namespace CSProxyHost
 			NSApplication.Init ();
 			try {
 				// listening on port 0, causes a different port to be dynamically picked
-				var listener = new TcpListener (IPAddress.Any, 0);
+				var listener = new TcpListener (IPAddress.Loopback, 0);
 				listener.Start ();
 				Console.WriteLine ("CSProxyHost Port: {0}", ((IPEndPoint)listener.LocalEndpoint).Port);
 				BeginListening (listener);
@@ -93,20 +93,20 @@ namespace CSProxyHost
 				};
 			}
 
-			if (message is ConvertDocumentRequest) {
-				var cdr = (ConvertDocumentRequest)message;
-				var formatType = Type.GetType (cdr.Format, true);
-				if (!typeof (FileFormat).IsAssignableFrom (formatType) || formatType.IsAbstract)
-					throw new ArgumentException (string.Format ("'{0}' is not a document format.", cdr.Format));
-				var ft = (FileFormat)Activator.CreateInstance (formatType);
-				var xi = new XcodeInfo (attributes.XcodeAppRoot);
-				var converted = ft.TryConvert (xi.DeveloperRoot, xi.IBToolPath, cdr.Xml);
-				return new ConvertDocumentResponse () {
-					Payload = converted,
-				};
-			}
-
 			try {
+				if (message is ConvertDocumentRequest) {
+					var cdr = (ConvertDocumentRequest)message;
+					var formatType = Type.GetType (cdr.Format, true);
+					if (!typeof (FileFormat).IsAssignableFrom (formatType) || formatType.IsAbstract)
+						throw new ArgumentException (string.Format ("'{0}' is not a document format.", cdr.Format));
+					var ft = (FileFormat)Activator.CreateInstance (formatType);
+					var xi = new XcodeInfo (attributes.XcodeAppRoot);
+					var converted = ft.TryConvert (xi.DeveloperRoot, xi.IBToolPath, cdr.Xml);
+					return new ConvertDocumentResponse () {
+						Payload = converted,
+					};
+				}
+
 				if (message is RecycleRequest) {
 					// silently allow recycle requests even if they are not running.
 					Console.WriteLine ("Recycling: {0}", attributes);

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using MonoTouch.Design;
 using Xunit;
 
-// Each test starts and initializes a host as an IDE would.
 public class ProxyHostTests : IDisposable
 {
 	readonly Process host = Process.Start (new ProcessStartInfo ("../../../../bin/CSProxyHost") { RedirectStandardOutput = true });
@@ -45,6 +44,7 @@ public class ProxyHostTests : IDisposable
 		ConvertDocumentResponse Convert (string xml) => (ConvertDocumentResponse)Send (new ConvertDocumentRequest { Format = "MonoTouch.Design.XibFormat", Xml = xml }, targets [0]);
 		Assert.Contains ("<document/>", Convert ("<document/>").Payload);
 		Assert.Null (Convert ("<document>").Payload);
+		Assert.IsType<ExceptionErrorResponse> (Send (new ConvertDocumentRequest { Format = "System.String" }));
 	}
 
 	[Fact]
